@@ -13,14 +13,14 @@ public static class DiskSpaceEstimator
     public const long SafetySlackBytes = 512L * 1024 * 1024;
 
     /// <summary>
-    /// Removals are skipped because they need no new space. Work files are looked up by name only
+    /// Kept files are skipped because they need no new space. Work files are looked up by name only
     /// under .launcher-work.
     /// </summary>
     public static long RequiredFreeBytes(string installDir, UpdatePlan plan, long slackBytes = SafetySlackBytes)
     {
         var workDir = Path.Combine(installDir, ".launcher-work");
         return CalculateRequiredFreeBytes(plan.Actions
-            .Where(action => action.Kind != ActionKind.Remove)
+            .Where(action => action.Kind != FileActionKind.Keep)
             .Select(action =>
             {
                 var target = Path.Combine(installDir, action.File.Path.Replace('/', Path.DirectorySeparatorChar));

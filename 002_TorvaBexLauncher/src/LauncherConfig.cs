@@ -8,6 +8,11 @@ namespace TorvaBex.Launcher;
 public sealed class LauncherConfig
 {
     public string? InstallDir { get; set; }
+    /// <summary>Where update.json is read; null reads <see cref="Endpoints.UpdateJsonUrl"/>.</summary>
+    public string? UpdateJsonUrl { get; set; }
+    /// <summary>Base URL that manifest blob and patch paths are relative to; null reads
+    /// <see cref="Endpoints.StorageBase"/>.</summary>
+    public string? StorageBase { get; set; }
     public string Language { get; set; } = "en";
 
     public static string ConfigDir => Path.Combine(

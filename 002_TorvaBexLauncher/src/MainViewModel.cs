@@ -125,11 +125,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         var installDir = InstallDir;
         SetState(LauncherState.Checking);
-        const string RootUri = "https://updates.example/storage/v1/object/public/game-builds/site/update.json";
         try
         {
             var verifier = new SignatureVerifier(EmbeddedAssets.ReleasePublicKeyPem());
-            var client = new UpdateClient(_http, verifier, RootUri);
+            var client = new UpdateClient(_http, verifier, _config.UpdateJsonUrl ?? Endpoints.UpdateJsonUrl);
             _verified = await client.FetchAsync();
             _retrySeconds = 12; // reset the backoff on success
         }
@@ -291,8 +290,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             Directory.CreateDirectory(installDir);
             RaiseAll();
 
-            var engine = new UpdateEngine(new BlobDownloader(_http),
-                "https://updates.example/storage/v1/object/public/game-builds/");
+            var engine = new UpdateEngine(new BlobDownloader(_http), _config.StorageBase ?? Endpoints.StorageBase);
             var currentState = await InstallState.LoadAsync(installDir, token);
             var plan = await engine.PlanAsync(installDir, manifest, _verified.Update, currentState,
                 repair, token);
@@ -311,7 +309,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             }
             // A repair that finds every file up to date finishes here with a confirmation line
             // instead of running an empty download phase.
-            if (repair && plan.Actions.All(a => a.Kind == FileActionKind.UpToDate))
+            if (repair && plan.Actions.All(a => a.Kind == FileActionKind.Keep))
             {
                 SetState(LauncherState.Ready, L["repair.done"]);
                 return;
@@ -633,8 +631,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// </summary>
     private async Task RunExclusiveAsync(Func<Task> operation)
     {
-        var reservation = _operationGate.TryEnter();
-        if (reservation is null)
+        if (!_operationGate.TryEnter(out var reservation))
             return;
 
         // Refreshed on both entry and exit so that the command states and Can* properties that
@@ -646,7 +643,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         }
         finally
         {
-            reservation.Dispose();
+            reservation!.Dispose();
             Refresh();
         }
     }
