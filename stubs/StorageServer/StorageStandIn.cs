@@ -167,20 +167,21 @@ public static class StorageStandIn
             WriteInt64(ops, source.Length - suffix);
             WriteInt64(ops, suffix);
 
+            var fromSha256 = Hashing.Sha256Bytes(source);
+            var toSha256 = Hashing.Sha256Bytes(target);
             var patch = new MemoryStream();
             patch.Write("TNCD"u8);
             WriteInt64(patch, source.Length);
-            patch.Write(SHA256.HashData(source));
+            patch.Write(Convert.FromHexString(fromSha256));
             WriteInt64(patch, target.Length);
-            patch.Write(SHA256.HashData(target));
+            patch.Write(Convert.FromHexString(toSha256));
             patch.Write(new Compressor().Wrap(ops.ToArray()));
+            var patchBytes = patch.ToArray();
 
-            var fromSha256 = Hashing.Sha256Bytes(source);
-            var toSha256 = Hashing.Sha256Bytes(target);
             var patchPath = $"patches/{fromSha256}-{toSha256}.tncd";
-            await File.WriteAllBytesAsync(Path.Combine(root, patchPath), patch.ToArray()).ConfigureAwait(false);
+            await File.WriteAllBytesAsync(Path.Combine(root, patchPath), patchBytes).ConfigureAwait(false);
             patches.Add(new UpdatePatchFile(
-                relative, fromSha256, toSha256, patchPath, patch.Length, Hashing.Sha256Bytes(patch.ToArray())));
+                relative, fromSha256, toSha256, patchPath, patchBytes.Length, Hashing.Sha256Bytes(patchBytes)));
         }
         return patches;
     }
