@@ -60,7 +60,7 @@ public sealed class SelfUpdater {
 
   /// <summary>
   /// Deletes a leftover previous-version executable, if any. Called at startup before anything else
-  /// runs. If removal is still impossible the IO error is swallowed.
+  /// runs. If removal is still impossible the IO or access error is swallowed.
   /// </summary>
   public static void CleanupAfterRestart() {
     var executablePath = CurrentExecutablePath;
@@ -73,8 +73,8 @@ public sealed class SelfUpdater {
       if (File.Exists(oldPath)) {
         File.Delete(oldPath);
       }
-    } catch (IOException) {
-      // Still locked or gone already; the next restart retries.
+    } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) {
+      // Still locked (a running exe is denied deletion) or gone already; the next restart retries.
     }
   }
 

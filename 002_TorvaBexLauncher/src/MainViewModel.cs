@@ -396,6 +396,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
         // on, so the state is left unchanged.
         if (process is null)
             return;
+        // Disposed when this method ends, so each launch releases its process handle.
+        using var gameProcess = process;
         SetState(LauncherState.Playing);
         // If the game has already exited after the ten seconds, the tray step is skipped and the
         // window is restored and rechecked at once.
