@@ -31,11 +31,10 @@ public sealed class BlobDownloader
         {
             // The progress total is the expected size, so a stale file of another length can
             // report done values past the total while it is hashed.
-            long existingLength = expectedBytes;
             var existingHash = await Hashing.Sha256FileAsync(
                 destinationPath,
                 cancellationToken,
-                done => onProgress?.Invoke(done, existingLength)).ConfigureAwait(false);
+                done => onProgress?.Invoke(done, expectedBytes)).ConfigureAwait(false);
             if (existingHash == expectedSha256)
             {
                 // A leftover partial download would otherwise be resumed against a file that is
@@ -60,11 +59,10 @@ public sealed class BlobDownloader
             try
             {
                 await DownloadPartAsync(url, partPath, expectedBytes, cancellationToken, onProgress).ConfigureAwait(false);
-                long verifiedLength = expectedBytes;
                 var actualHash = await Hashing.Sha256FileAsync(
                     partPath,
                     cancellationToken,
-                    done => onProgress?.Invoke(done, verifiedLength)).ConfigureAwait(false);
+                    done => onProgress?.Invoke(done, expectedBytes)).ConfigureAwait(false);
                 // The hash is checked on the partial file before the move, so the destination only
                 // ever holds verified content.
                 if (actualHash != expectedSha256)

@@ -148,7 +148,7 @@ public sealed class UpdateEngine
         };
 
         CleanupNonResumableStaging(installDir);
-        var sharedStagedPath = Path.Combine(workDir, "staged.bin");
+        var stagedPath = Path.Combine(workDir, "staged.bin");
 
         // Each file goes: compute staged file (patch / download) → Move. Blobs and patches are deleted
         // inside their per-file handler, so no cross-file cleanup is needed.
@@ -160,7 +160,6 @@ public sealed class UpdateEngine
 
             var file = action.File;
             var localPath = Path.Combine(installDir, file.Path.Replace('/', Path.DirectorySeparatorChar));
-            var stagedPath = sharedStagedPath;
 
             if (action.Kind == FileActionKind.Patch)
             {
