@@ -18,7 +18,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// Headroom of 512 MiB (536,870,912 bytes) always added on top of what a plan needs, so an
     /// install never fills the volume completely.
     /// </summary>
-    private const long DiskReserveBytes = 512L * 1024 * 1024;
+    private const long DiskReserveBytes = DiskSpaceEstimator.SafetySlackBytes;
 
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
     private readonly LauncherConfig _config = LauncherConfig.Load();

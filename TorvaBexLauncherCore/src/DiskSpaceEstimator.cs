@@ -18,7 +18,7 @@ public static class DiskSpaceEstimator
     /// </summary>
     public static long RequiredFreeBytes(string installDir, UpdatePlan plan, long slackBytes = SafetySlackBytes)
     {
-        var workDir = Path.Combine(installDir, ".launcher-work");
+        var workDir = Path.Combine(installDir, UpdateEngine.WorkDirName);
         return CalculateRequiredFreeBytes(plan.Actions
             .Where(action => action.Kind != FileActionKind.Keep)
             .Select(action =>
