@@ -58,13 +58,13 @@ public sealed class UpdateEngine
         CancellationToken cancellationToken = default,
         Action<int, int>? onScanProgress = null)
     {
-        var previousHashes = new Dictionary<string, UpdatePatchFile>();
+        var offeredPatches = new Dictionary<string, UpdatePatchFile>();
         if (state?.Version is { Length: > 0 } fromVersion)
         {
             foreach (var patchSet in update.Patches ?? [])
             {
                 if (patchSet.FromVersion != fromVersion || patchSet.ToVersion != manifest.Version) continue;
-                foreach (var file in patchSet.Files) previousHashes[file.Path] = file;
+                foreach (var file in patchSet.Files) offeredPatches[file.Path] = file;
             }
         }
 
@@ -84,7 +84,7 @@ public sealed class UpdateEngine
                     ? recorded
                     : await Hashing.Sha256FileAsync(localPath, cancellationToken).ConfigureAwait(false);
             }
-            else if (File.Exists(localPath) && previousHashes.ContainsKey(file.Path))
+            else if (File.Exists(localPath) && offeredPatches.ContainsKey(file.Path))
             {
                 // Different length but a patch is offered: hash the file to see whether the patch
                 // applies to it.
@@ -96,7 +96,7 @@ public sealed class UpdateEngine
                 actions.Add(new FileAction(file, FileActionKind.Keep));
             }
             else if (localHash is not null
-                     && previousHashes.TryGetValue(file.Path, out var patch)
+                     && offeredPatches.TryGetValue(file.Path, out var patch)
                      && patch.FromSha256 == localHash)
             {
                 actions.Add(new FileAction(file, FileActionKind.Patch, patch));
